@@ -861,14 +861,12 @@ internal sealed partial class SupportWindow : Form
         testCaStream.CopyTo(buffer);
         // La autoridad sólo existe dentro de este artefacto.
         var testCa = X509CertificateLoader.LoadCertificate(buffer.ToArray());
-        var handler = new SocketsHttpHandler
+        var handler = new HttpClientHandler
         {
             AllowAutoRedirect = false,
             UseCookies = false,
             UseProxy = false,
-            SslOptions = new SslClientAuthenticationOptions
-            {
-                RemoteCertificateValidationCallback = (_, certificate, _, errors) =>
+            ServerCertificateCustomValidationCallback = (_, certificate, _, errors) =>
                 {
                     // Chain errors are ignored here only because the chain is rebuilt against the
                     // embedded CA below. A name mismatch or a missing certificate is still
@@ -881,18 +879,18 @@ internal sealed partial class SupportWindow : Form
                     using var chain = new X509Chain();
                     // Trust comes only from the embedded CA, not from the system store. The OID
                     // requires the server-authentication EKU, and revocation is not checked.
-                    chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-                    chain.ChainPolicy.CustomTrustStore.Add(testCa);
+                    chain.ChainPolicy.ExtraStore.Add(testCa);
+                    chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
                     chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                     chain.ChainPolicy.ApplicationPolicy.Add(new Oid("1.3.6.1.5.5.7.3.1"));
-                    var chainValid = chain.Build(leaf);
+                    // An unknown root is allowed above only so that this check can require the embedded CA.
+                    var chainValid = chain.Build(leaf) && chain.ChainElements[chain.ChainElements.Count - 1].Certificate.RawData.SequenceEqual(testCa.RawData);
                     if (!chainValid)
                     {
                         Log($"TLS de laboratorio: cadena inválida ({string.Join(", ", chain.ChainStatus.Select(static status => status.Status))})");
                     }
                     return chainValid;
                 }
-            }
         };
         return new TalvazoApiV1Client("https://127.0.0.1:18770/", handler);
     }
