@@ -301,9 +301,8 @@ internal sealed partial class SupportWindow : Form
             throw;
         }
         finally { process.Dispose(); }
-        // This wait does not take the flow's cancellation token, so it runs for its full 20
-        // seconds even if the user cancels.
-        await WaitUntilAsync(2222);
+        // The wait takes the flow's cancellation token, so "Cancelar" stops it at once.
+        await WaitUntilAsync(2222, token: cancellationToken);
         // After the port answers, PowerShell confirms that the PID is still sshd.exe and that its
         // command line contains this config path. This guards against a reused PID or a different
         // sshd answering on the port.
