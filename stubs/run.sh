@@ -13,6 +13,7 @@ sshd=$!
 dotnet "$stubs/CentralServer/bin/Debug/net10.0/CentralServer.dll" "$stubs/out" \
   "${PORTABLE_CODES:-P1001,P1002,P1003,P1004,P1005,P1006}" "${REDEEM_CODES:-R2001,R2002,R2003,R2004}" >>"$stubs/out/central-server.log" 2>&1 &
 server=$!
-trap 'kill $sshd $server 2>/dev/null || true' EXIT
+trap 'kill $sshd $server 2>/dev/null; wait 2>/dev/null || true' EXIT
 for _ in $(seq 120); do curl -fs --cacert "$stubs/out/ca.crt" https://127.0.0.1:18770/tech -o /dev/null && break; sleep 0.5; done
+kill -0 $sshd $server || { echo "The stand-ins did not start: see stubs/out/central-server.log and central-sshd.log" >&2; exit 1; }
 "$@"

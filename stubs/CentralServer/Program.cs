@@ -175,20 +175,14 @@ Session? ByCode(string code) => sessions.LastOrDefault(s => s.Code == code);
 app.MapGet("/tech", () => Results.Content("<!doctype html><meta charset=utf-8><title>Técnico</title><h1>Sesiones</h1>" + string.Concat(sessions.Select(s =>
     $"<p><b>{s.Code}</b> {s.Status} · huella {s.Fingerprint} · consola 127.0.0.1:{s.SshPort} · escritorio 127.0.0.1:{s.VncPort} · VNC {WebUtility.HtmlEncode(s.Vnc?.Password)} ({s.Vnc?.Mode})" +
     string.Concat(new[] { "accept", "end", "close-ssh", "close-vnc" }.Select(action => $"<form method=post action=/tech/{s.Code}/{action} style=display:inline><button>{action}</button></form>")))) +
-    "<form method=post action=/tech/channel-control>Control de canales para el código <input name=code><button>activar</button></form>", "text/html"));
+    "<form method=post onsubmit=\"this.action='/tech/'+this.code.value+'/channel-control'\">Control de canales para el código <input name=code><button>activar</button></form>", "text/html"));
 
 app.MapGet("/tech/{code}", (string code) => ByCode(code) is { } session ? Results.Ok(session) : Results.NotFound());
 
-app.MapPost("/tech/channel-control", async (HttpRequest http) =>
-{
-    var code = http.HasFormContentType ? (await http.ReadFormAsync())["code"].ToString() : http.Query["code"].ToString();
-    channelControlCodes.Add(code.Trim().ToUpperInvariant());
-    Log($"Control de canales activado para {code}");
-    return Results.Ok();
-});
-
 app.MapPost("/tech/{code}/{action}", (string code, string action) =>
 {
+    // Channel control is granted to a code before its session starts.
+    if (action == "channel-control") { channelControlCodes.Add(code.ToUpperInvariant()); Log($"Control de canales activado para {code}"); return Results.Ok(new { code, channelControl = true }); }
     if (ByCode(code) is not { } session) return Results.NotFound();
     switch (action)
     {
