@@ -85,9 +85,14 @@ internal sealed class ElevatedVnc : IDisposable
     {
         using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
         pipe.Connect(30000);
-        var encoded = new byte[pipe.ReadByte() is var length and > 0 and <= 64 ? length : 0];
+        var length = pipe.ReadByte();
+        var encoded = new byte[length is > 0 and <= 64 ? length : 0];
         for (var read = 0; read < encoded.Length;)
-            read += pipe.Read(encoded, read, encoded.Length - read) is > 0 and var count ? count : throw new EndOfStreamException();
+        {
+            var count = pipe.Read(encoded, read, encoded.Length - read);
+            if (count == 0) throw new EndOfStreamException();
+            read += count;
+        }
         var ini = Path.Combine(directory, "ultravnc.ini");
         var text = Regex.Replace(File.ReadAllText(ini), @"(?im)^\s*passwd\s*=.*$", "passwd=" + Convert.ToHexString(encoded));
         CryptographicOperations.ZeroMemory(encoded);

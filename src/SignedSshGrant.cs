@@ -30,9 +30,10 @@ internal static class SignedSshGrant
         SshGrantPayload? payload;
         try
         {
-            if (parts.Length != 2 || !key.VerifyData(Convert.FromBase64String(parts[0]), Convert.FromBase64String(parts[1]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+            var signed = parts.Length == 2 ? Convert.FromBase64String(parts[0]) : [];
+            if (parts.Length != 2 || !key.VerifyData(signed, Convert.FromBase64String(parts[1]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
                 throw new InvalidOperationException("La firma del permiso SSH no es válida.");
-            payload = JsonSerializer.Deserialize<SshGrantPayload>(Convert.FromBase64String(parts[0]), new JsonSerializerOptions(JsonSerializerDefaults.Web));
+            payload = JsonSerializer.Deserialize<SshGrantPayload>(signed, new JsonSerializerOptions(JsonSerializerDefaults.Web));
         }
         catch (Exception ex) when (ex is FormatException or JsonException) { throw new InvalidOperationException("El permiso SSH está mal formado.", ex); }
         // Each field must be what this client consented to, so a grant for another session,

@@ -44,9 +44,9 @@ string Fingerprint(string publicKey)
 Session? Find(string id, HttpRequest request) =>
     sessions.FirstOrDefault(s => s.Id == id && request.Headers.Authorization == "Bearer " + s.ClientToken);
 
-Session NewSession(string code, bool portable)
+Session NewSession(string code)
 {
-    var session = new Session { Code = code, Portable = portable, ChannelControl = channelControlCodes.Contains(code) };
+    var session = new Session { Code = code, ChannelControl = channelControlCodes.Contains(code) };
     sessions.Add(session);
     return session;
 }
@@ -117,7 +117,7 @@ app.MapPost("/api/v1/portable/authorize", async (PortableAuthorizeRequest reques
     if (!portableCodes.Contains(request.Code)) { Log($"Código portable desconocido o usado: {request.Code}"); return Results.StatusCode(403); }
     if (!await VerifyConsentAsync(request)) { Log($"Firma de consentimiento no válida para {request.Code}"); return Results.StatusCode(403); }
     portableCodes.Remove(request.Code);
-    var session = NewSession(request.Code, true);
+    var session = NewSession(request.Code);
     session.PublicKey = request.PublicKey; session.Fingerprint = Fingerprint(request.PublicKey);
     Log($"Consentimiento portable verificado para {request.Code} desde {request.MachineName}; huella {session.Fingerprint}");
     Prepare(session);
@@ -127,7 +127,7 @@ app.MapPost("/api/v1/portable/authorize", async (PortableAuthorizeRequest reques
 app.MapPost("/api/v1/redeem", (RedeemRequest request) =>
 {
     if (!redeemCodes.Remove(request.Code)) { Log($"Código desconocido o usado: {request.Code}"); return Results.NotFound(); }
-    var session = NewSession(request.Code, false);
+    var session = NewSession(request.Code);
     Log($"Código {request.Code} canjeado desde {request.MachineName}");
     return Results.Ok(Redeemed(session));
 });
@@ -203,7 +203,6 @@ internal sealed class Session
     public string Id { get; } = Guid.NewGuid().ToString("D");
     [JsonIgnore] public string ClientToken { get; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
     public string Code { get; init; } = "";
-    public bool Portable { get; init; }
     public string Technician { get; } = "Técnico de prueba";
     public string Status { get; set; } = "pending";
     public string PublicKey { get; set; } = "";
