@@ -123,5 +123,13 @@ internal static class Harness
         catch (SocketException) { return false; }
     }
 
-    public static void Close(SupportWindow window) => OnUi(() => { if (!window.IsDisposed) window.Dispose(); });
+    /// <summary>Closes the window as a person would, cancelling a running flow first, so a failed test leaves no service behind.</summary>
+    public static void Close(SupportWindow window)
+    {
+        if (OnUi(() => window.IsDisposed)) return;
+        OnUi(() => Field<CancellationTokenSource?>(window, "activeFlowCancellation")?.Cancel());
+        WaitFor(() => !Field<bool>(window, "busy"), "the flow stops", 30);
+        OnUi(() => window.Close());
+        WaitFor(() => OnUi(() => window.IsDisposed), "the window closes", 30);
+    }
 }
