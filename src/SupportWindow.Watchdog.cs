@@ -15,9 +15,10 @@ internal sealed partial class SupportWindow
     private async Task CheckTunnelAsync()
     {
         if (!connected || busy || session is null) return;
-        if (sshTunnel is not { HasExited: false } || session.ExpiresAt <= DateTimeOffset.UtcNow)
+        var tunnelGone = sshTunnel is not { HasExited: false };
+        if (tunnelGone || session.ExpiresAt <= DateTimeOffset.UtcNow)
         {
-            Log(sshTunnel is not { HasExited: false } ? "El túnel SSH terminó; finalizando sesión" : "La sesión caducó; finalizando sesión");
+            Log(tunnelGone ? "El túnel SSH terminó; finalizando sesión" : "La sesión caducó; finalizando sesión");
             await EndWatchedSessionAsync();
             return;
         }
