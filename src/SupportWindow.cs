@@ -663,8 +663,9 @@ internal sealed partial class SupportWindow : Form
         }
         catch (Exception ex)
         {
-            // Local processes are stopped first. The server-side revocation and the credential
-            // cleanup follow only if a session id was issued.
+            // Local processes are stopped first. The server-side revocation and the full credential
+            // cleanup follow only if a session id was issued; otherwise the client and the temporary
+            // key are dropped here.
             Log("ERROR conectando: " + ex.Message); StopSession();
             var hadApiSession = apiSessionId is not null;
             string? confirmation = null;
@@ -676,6 +677,7 @@ internal sealed partial class SupportWindow : Form
             else
             {
                 apiClient?.Dispose(); apiClient = null;
+                apiSshKey?.Dispose(); apiSshKey = null;
             }
             if (!closing)
             {
