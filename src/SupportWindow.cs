@@ -615,7 +615,7 @@ internal sealed partial class SupportWindow : Form
             if (session is null && !await PrepareApiSessionAsync(activeFlowCancellation.Token)) return;
             if (session is null) throw new InvalidOperationException("La sesión no quedó preparada.");
             activeFlowCancellation.Token.ThrowIfCancellationRequested();
-            status.Text = $"Iniciando servicios locales...";
+            status.Text = "Iniciando servicios locales...";
             var key = Environment.ExpandEnvironmentVariables(session.PrivateKeyPath);
             if (!File.Exists(key)) throw new FileNotFoundException("Falta la clave privada de la sesión", key);
             await StartSshdAsync(session, activeFlowCancellation.Token);
@@ -648,7 +648,7 @@ internal sealed partial class SupportWindow : Form
             // This is a fixed wait rather than a confirmation: an ssh that is still running after
             // 1.8 seconds is treated as connected, and later failures are left to the watchdog.
             await Task.Delay(1800, activeFlowCancellation.Token);
-            if (sshTunnel!.HasExited) { var error = await sshTunnel.StandardError.ReadToEndAsync(); throw new InvalidOperationException("Error en túnel SSH: " + error.Trim()); }
+            if (sshTunnel.HasExited) { var error = await sshTunnel.StandardError.ReadToEndAsync(); throw new InvalidOperationException("Error en túnel SSH: " + error.Trim()); }
             connected = true;
             ShowApprovalFingerprint(false);
             Log("Túneles SSH iniciados; comprobación inicial correcta");
@@ -659,7 +659,6 @@ internal sealed partial class SupportWindow : Form
             nextVncPublish = DateTimeOffset.MinValue;
             watchdog.Start();
             _ = PublishVncIfDueAsync();
-            key = null;
         }
         catch (Exception ex)
         {
