@@ -45,8 +45,8 @@ public sealed class SessionTests
         {
             Connect(window, "R2002");
             WaitFor(() => Status(window) == "Esperando al técnico…", "the window waits for the technician");
-            OnUi(() => window.Close());
-            Assert.Equal("Espera a que termine la operación actual antes de cerrar", Status(window));
+            // Read in the same UI call: the waiting loop rewrites the status every 2 seconds.
+            Assert.Equal("Espera a que termine la operación actual antes de cerrar", OnUi(() => { window.Close(); return Status(window); }));
             Assert.False(OnUi(() => window.IsDisposed));
             Press(window, "Cancelar");
             WaitFor(() => Status(window) == "Operación cancelada", "the flow is cancelled");
